@@ -20,7 +20,7 @@ namespace IFormDataSaver
         /// </summary>
         public DataTable iForm_QueryDB(string SQL)
         {
-            MySqlConnection mySAconn = new MySqlConnection("Server=203.0.113.10;Port=3306;Database=formsdb;uid=form_user;password=YOUR_PASSWORD_HERE");
+            MySqlConnection mySAconn = new MySqlConnection(ConfigurationManager.ConnectionStrings["iFormConnectionString"].ToString());
             MySqlCommand cmd;
             MySqlDataAdapter da;
 
@@ -91,9 +91,8 @@ namespace IFormDataSaver
                 {
                     conn.Open();
 
-                    // When the query returns no rows, ExecuteScalar gives null and ToString
-                    // throws. The catch then returns the exception message as the value.
-                    StrValue = cmd.ExecuteScalar().ToString();
+                    // When the query returns no rows, ExecuteScalar gives null, which becomes "".
+                    StrValue = Convert.ToString(cmd.ExecuteScalar());
                 }
                 catch (Exception ex)
                 {

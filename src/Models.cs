@@ -73,9 +73,9 @@ namespace IFormDataSaver
             public string license_number;
 
             /// <summary>
-            /// Kept as raw text, so any nested structure stays unparsed.
+            /// Kept as raw JSON, so any nested structure stays unparsed.
             /// </summary>
-            public string medlistsubform;
+            public Newtonsoft.Json.Linq.JToken medlistsubform;
 
         }
 

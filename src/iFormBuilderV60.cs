@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using IFormDataSaver.Models;
+using static IFormDataSaver.Models;
 
 namespace IFormDataSaver
 {
@@ -25,8 +25,8 @@ namespace IFormDataSaver
         private string API_ClientSecret_Galmevik = "YOUR_PROD_CLIENT_SECRET";
         private string API_ClientSecret_DradaNo = "YOUR_DEV_CLIENT_SECRET";
 
-        private string BaseURL_Galmevik = "forms-prod.example";
-        private string BaseURL_DradaNo = "forms-dev.example";
+        private string BaseURL_Galmevik = ConfigurationManager.AppSettings["BaseURL_Galmevik"];
+        private string BaseURL_DradaNo = ConfigurationManager.AppSettings["BaseURL_DradaNo"];
 
         private char q = (char)34;
 
@@ -963,7 +963,7 @@ namespace IFormDataSaver
                     itemString = itemString + db.InsertIntoIFormImporterFieldData(MySQLRNVisitID, MatchedToRNVisitID, MySQLTableName.ToString(), name_of_medication, profileId, "what_changes", profile.what_changes);
                     itemString = itemString + db.InsertIntoIFormImporterFieldData(MySQLRNVisitID, MatchedToRNVisitID, MySQLTableName.ToString(), name_of_medication, profileId, "initials", profile.initials);
                     itemString = itemString + db.InsertIntoIFormImporterFieldData(MySQLRNVisitID, MatchedToRNVisitID, MySQLTableName.ToString(), name_of_medication, profileId, "license_number", profile.license_number);
-                    itemString = itemString + db.InsertIntoIFormImporterFieldData(MySQLRNVisitID, MatchedToRNVisitID, MySQLTableName.ToString(), name_of_medication, profileId, "medlistsubform", profile.medlistsubform);
+                    itemString = itemString + db.InsertIntoIFormImporterFieldData(MySQLRNVisitID, MatchedToRNVisitID, MySQLTableName.ToString(), name_of_medication, profileId, "medlistsubform", Convert.ToString(profile.medlistsubform));
                 }                
             }
             catch (System.Exception ex)

@@ -1,0 +1,27 @@
+// Starts this project's STAND-INS for its outside servers, all on 127.0.0.1: the clinical SQL Server
+// (port 1433, SqlServerStandIn.cs) and the forms API's prod (8443) and dev (8444) servers
+// (FormsApiStandIn.cs). Run from the repository's root: mono stubs/bin/Debug/net48/StandIns.exe
+using System;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+
+namespace StandIns
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            string folder = args.Length > 0 ? args[0] : "stubs";
+            string images = Path.Combine(folder, "forms-api", "images");
+            X509Certificate2 certificate = new X509Certificate2(Path.Combine(folder, "tls", "localhost.pfx"), "");
+
+            Directory.CreateDirectory(Path.Combine(folder, "sqlserver-data"));
+            new SqlServerStandIn(Path.Combine(folder, "sqlserver-data"), Path.Combine(folder, "clinical-schema.sql")).Start(1433);
+            new FormsApiStandIn("localhost:8443", "YOUR_PROD_CLIENT_KEY", "YOUR_PROD_CLIENT_SECRET", Path.Combine(folder, "forms-api", "prod"), images, certificate).Start(8443);
+            new FormsApiStandIn("localhost:8444", "YOUR_DEV_CLIENT_KEY", "YOUR_DEV_CLIENT_SECRET", Path.Combine(folder, "forms-api", "dev"), images, certificate).Start(8444);
+            Console.WriteLine("stand-ins listening on 127.0.0.1: SQL Server 1433, forms API prod 8443 and dev 8444");
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
