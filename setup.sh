@@ -12,7 +12,9 @@ fi
 
 mkdir -p logs signatures stubs/tls
 if [ ! -f stubs/tls/localhost.pfx ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
+  # A subject of its own: Mono's store files certificates by subject hash, and cert-sync, which
+  # replaces the user store's list, drops a new one whose hash an old one has.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=stand-in $(date +%s%N)" \
     -addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout stubs/tls/localhost.key -out stubs/tls/localhost.crt 2>/dev/null
   openssl pkcs12 -export -legacy -in stubs/tls/localhost.crt -inkey stubs/tls/localhost.key -out stubs/tls/localhost.pfx -passout pass:
 fi
