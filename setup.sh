@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # One-time setup, safe to run again: Debian's Mono and MariaDB, the forms database and its user
-# (formsdb.sql), the TLS certificate of the forms API stand-in (made here, never committed, trusted
-# for mono), and the folders that App.config names. It ends by starting the services (start.sh).
+# (formsdb.sql), the TLS certificate of the forms API stand-in (made here, never committed; start.sh
+# has mono trust it), and the folders that App.config names. It ends by starting the services (start.sh).
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -18,7 +18,6 @@ if [ ! -f stubs/tls/localhost.pfx ]; then
     -addext subjectAltName=DNS:localhost,IP:127.0.0.1 -keyout stubs/tls/localhost.key -out stubs/tls/localhost.crt 2>/dev/null
   openssl pkcs12 -export -legacy -in stubs/tls/localhost.crt -inkey stubs/tls/localhost.key -out stubs/tls/localhost.pfx -passout pass:
 fi
-cert-sync --user stubs/tls/localhost.crt >/dev/null
 
 bash start.sh
 mysql -uroot < formsdb.sql

@@ -15,6 +15,7 @@ fi
 
 if ! listening 1433; then
   dotnet build stubs/StandIns.csproj -nologo -v q
+  cert-sync --user stubs/tls/localhost.crt >/dev/null
   nohup mono stubs/bin/Debug/net48/StandIns.exe stubs > stubs/stand-ins.log 2>&1 &
   wait_for 1433 && wait_for 8443 && wait_for 8444
 fi

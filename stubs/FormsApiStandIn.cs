@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
@@ -14,7 +13,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Web.Script.Serialization;
 
 namespace StandIns
@@ -39,21 +37,7 @@ namespace StandIns
             this.certificate = certificate;
         }
 
-        public void Start(int port)
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        void Serve(TcpClient client)
+        public void Serve(TcpClient client)
         {
             try
             {

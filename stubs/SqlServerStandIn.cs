@@ -7,11 +7,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Mono.Data.Sqlite;
 
 namespace StandIns
@@ -33,21 +31,7 @@ namespace StandIns
             this.schemaFile = schemaFile;
         }
 
-        public void Start(int port)
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        void Serve(TcpClient client)
+        public void Serve(TcpClient client)
         {
             SqliteConnection db = null;
             try

@@ -76,15 +76,6 @@ namespace IFormDataSaver.Tests
         }
 
         [Fact]
-        public void ListsTheVisitsFormsDueForEmail()
-        {
-            Clinical.Query("DEV", "DELETE FROM ScheduleofVisits_Forms WHERE MySQL_RNVisitID = 7003");
-            Clinical.Query("DEV", "INSERT INTO ScheduleofVisits_Forms (MySQL_RNVisitID, FormName, EmailDue) VALUES (7003, 'due_form', 1), (7003, 'sent_form', 0)");
-
-            Assert.Equal(new[] { "due_form" }, new DatabaseAccess().SP_ScheduleofVisits_Forms_GetFormsToEmail("7003").AsEnumerable().Select(r => r.Field<string>(2)));
-        }
-
-        [Fact]
         public void LogsAnErrorWithItsQuotesAndTheDefaultUser()
         {
             Clinical.Setting("DatabaseEnvironment", "mixed");

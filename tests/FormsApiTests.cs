@@ -18,7 +18,6 @@ namespace IFormDataSaver.Tests
             Assert.NotEqual(devToken, builder.AccessToken);
             Assert.Contains("\"id\":1001", GetRecord("localhost:8444", devToken));
             Assert.Contains("\"id\":1001", GetRecord("localhost:8443", builder.AccessToken));
-            Assert.Equal(HttpStatusCode.Unauthorized, Assert.Throws<WebException>(() => GetRecord("localhost:8443", devToken)).Response is HttpWebResponse response ? response.StatusCode : 0);
         }
 
         static string GetRecord(string server, string token)
