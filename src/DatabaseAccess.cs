@@ -15,8 +15,7 @@ namespace IFormDataSaver
     public class DatabaseAccess
     {
         /// <summary>
-        /// Runs a query against the forms database. If it fails, an empty or partly filled table is
-        /// returned and no exception reaches the caller.
+        /// Runs a query against the forms database. If it fails, the exception reaches the caller.
         /// </summary>
         public DataTable iForm_QueryDB(string SQL)
         {
@@ -44,6 +43,7 @@ namespace IFormDataSaver
             {
                 String ErrorMessage = "iFormBuilder MySQL DB Error" +
                     "<br><br>" + "SQL: " + SQL + "<br><br>" + "Error: " + ex.ToString() + "<br>";
+                throw;
             }
             finally
             {
@@ -55,8 +55,8 @@ namespace IFormDataSaver
         }
 
         /// <summary>
-        /// Returns the first column of the first row as text. On failure it returns the exception
-        /// message instead, so callers cannot tell a value from an error by type alone.
+        /// Returns the first column of the first row as text, or "" when there is no row. On failure
+        /// the exception reaches the caller.
         /// </summary>
         public String Clinical_QueryDB_SingleValue(String SQL)
         {
@@ -94,9 +94,9 @@ namespace IFormDataSaver
                     // When the query returns no rows, ExecuteScalar gives null, which becomes "".
                     StrValue = Convert.ToString(cmd.ExecuteScalar());
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    StrValue = ex.Message;
+                    throw;
                 }
             }
 
@@ -104,8 +104,7 @@ namespace IFormDataSaver
         }
 
         /// <summary>
-        /// Returns all rows of a clinical query as a table. Any error is swallowed and an empty
-        /// table comes back.
+        /// Returns all rows of a clinical query as a table. Any error reaches the caller.
         /// </summary>
         public DataTable Clinical_QueryDB(String SQL)
         {
@@ -125,7 +124,7 @@ namespace IFormDataSaver
                     connStr = ConfigurationManager.ConnectionStrings["ClinicalConnectionStringPROD"].ToString();
                     break;
                 // An unknown environment gives an empty connection string, so Open fails and the
-                // caller gets an empty table.
+                // error reaches the caller.
                 default:
                     connStr = "";
                     break;
@@ -147,6 +146,7 @@ namespace IFormDataSaver
             {
                 String ErrorMessage = "iFormBuilder MySQL DB Error" +
                     "<br><br>" + "SQL: " + SQL + "<br><br>" + "Error: " + ex.ToString() + "<br>";
+                throw;
             }
             finally
             {
@@ -264,8 +264,7 @@ namespace IFormDataSaver
         }
 
         /// <summary>
-        /// Gets the forms of a visit that are due for e-mailing. Errors are swallowed and an empty
-        /// table is returned.
+        /// Gets the forms of a visit that are due for e-mailing. Errors reach the caller.
         /// </summary>
         public DataTable SP_ScheduleofVisits_Forms_GetFormsToEmail(String MySQLRNVisitID)
         {
@@ -315,6 +314,7 @@ namespace IFormDataSaver
             catch (Exception ex)
             {
                 String ExceptionResult = "InsertIntoIFormImporterFieldData error - " + ex.Message;
+                throw;
             }
             finally
             {

@@ -192,7 +192,7 @@ namespace IFormDataSaver
                                     iNotes = iNotes.Replace("'", "''");
                                     break;
                                 case "Bincode":
-                                    if (!System.DBNull.Value.Equals(System.DBNull.Value))
+                                    if (j.Value.Type != JTokenType.Null)
                                     {
                                         iBincode = j.Value.ToString();
                                     }
@@ -262,6 +262,7 @@ namespace IFormDataSaver
                 ex.Source = ex.Source + System.Reflection.MethodBase.GetCurrentMethod().Name;
                 ErrorLog logerror = new ErrorLog();
                 logerror.LogError("GetRNVisit", ex.ToString(), "");
+                return "Failure:[" + ex.Source + " - MySQL_RNVisitID = " + MySQL_RNVisitID.ToString() + " - " + ex.Message + "]";
             }
             finally
             {
@@ -631,6 +632,7 @@ namespace IFormDataSaver
                                         client.DownloadFile(val, signatureImageDir + usableFilename);
                                         val = usableFilename;
                                     }
+                                    client.Dispose();
                                 }
 
                                 if (WriteToLogFile == "yes")
@@ -659,7 +661,7 @@ namespace IFormDataSaver
             StringBuilder sbRandom = new StringBuilder();
             for (int position = 1; position <= size; position++)
             {
-                int charIndex = random.Next(0, 35);
+                int charIndex = random.Next(0, input.Length);
                 sbRandom.Append(input.Substring(charIndex, 1));
             }
             return sbRandom.ToString();
@@ -757,6 +759,7 @@ namespace IFormDataSaver
                 if (returnString[i].ToString() == (System.Char.ConvertFromUtf32(61)))
                 {
                     returnString = Strings.Left(returnString, returnString.Length - 1);
+                    i = i - 1;
                 }
             }
             return returnString;
@@ -786,9 +789,11 @@ namespace IFormDataSaver
 
             try
             {
-                StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
-                responseData = readresponse.ReadToEnd();
-                readresponse.Close();
+                using (StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                {
+                    responseData = readresponse.ReadToEnd();
+                    readresponse.Close();
+                }
 
                 return responseData;
 
@@ -815,9 +820,11 @@ namespace IFormDataSaver
 
             try
             {
-                StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream());
-                responseData = readresponse.ReadToEnd();
-                readresponse.Close();
+                using (StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                {
+                    responseData = readresponse.ReadToEnd();
+                    readresponse.Close();
+                }
 
                 return responseData;
 

@@ -136,12 +136,12 @@ namespace StandIns
 
         /// <summary>
         /// Checks an HS256 JWT: signature over the text as sent, with this server's secret; iss is the
-        /// client key; aud is this server's token URL; exp has not passed. Segments may end in '='.
+        /// client key; aud is this server's token URL; exp has not passed. Segments are base64url with no '=' padding (RFC 7515).
         /// </summary>
         bool IsValid(string jwt)
         {
             string[] parts = jwt.Split('.');
-            if (parts.Length != 3)
+            if (parts.Length != 3 || jwt.Contains("="))
             {
                 return false;
             }
@@ -166,7 +166,7 @@ namespace StandIns
 
         static byte[] FromBase64URL(string text)
         {
-            text = text.TrimEnd('=').Replace('-', '+').Replace('_', '/');
+            text = text.Replace('-', '+').Replace('_', '/');
             return Convert.FromBase64String(text.PadRight(text.Length + (4 - text.Length % 4) % 4, '='));
         }
 

@@ -49,13 +49,13 @@ namespace IFormDataSaver.Tests
         }
 
         [Fact]
-        public void GivesNothingForNoRowAndTheMessageForAFailingQuery()
+        public void GivesNothingForNoRowAndTheErrorForAFailingQuery()
         {
             DatabaseAccess db = new DatabaseAccess();
 
             Assert.Equal("", db.Clinical_QueryDB_SingleValue("Select MatchedToRNVisitID from webservicedata WITH (NOLOCK) where MySQL_RNVisitID = -1"));
-            Assert.Contains("no_such_table", db.Clinical_QueryDB_SingleValue("SELECT x FROM no_such_table"));
-            Assert.Equal(0, db.Clinical_QueryDB("SELECT x FROM no_such_table").Rows.Count);
+            Assert.Throws<SqlException>(() => db.Clinical_QueryDB_SingleValue("SELECT x FROM no_such_table"));
+            Assert.Throws<SqlException>(() => db.Clinical_QueryDB("SELECT x FROM no_such_table"));
             SqlException error = Assert.Throws<SqlException>(() => db.Clinical_IFormImporterFieldData_SingleValue("DELETE FROM no_such_table"));
             Assert.Contains("no_such_table", error.Errors[0].Message);
         }
@@ -108,7 +108,7 @@ namespace IFormDataSaver.Tests
 
             Assert.Equal(1001, visits.Rows[0]["id"]);
             Assert.Equal("O'Neil", visits.Rows[0]["nurse"]);
-            Assert.Equal(0, db.iForm_QueryDB("SELECT * FROM no_such_table").Rows.Count);
+            Assert.Throws<MySql.Data.MySqlClient.MySqlException>(() => db.iForm_QueryDB("SELECT * FROM no_such_table"));
         }
     }
 }

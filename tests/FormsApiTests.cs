@@ -9,6 +9,7 @@ namespace IFormDataSaver.Tests
         [Fact]
         public void GetsATokenThatTheServerAcceptsFromEachServer()
         {
+            // With the settings' URLs the prod claims encode with two '=' of padding, which the JWT must not keep.
             iFormBuilderV60 builder = new iFormBuilderV60();
 
             builder.GetDradaNoAccessToken();
