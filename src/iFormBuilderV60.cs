@@ -792,7 +792,6 @@ namespace IFormDataSaver
                 using (StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
                 {
                     responseData = readresponse.ReadToEnd();
-                    readresponse.Close();
                 }
 
                 return responseData;
@@ -823,7 +822,6 @@ namespace IFormDataSaver
                 using (StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
                 {
                     responseData = readresponse.ReadToEnd();
-                    readresponse.Close();
                 }
 
                 return responseData;

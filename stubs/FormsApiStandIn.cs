@@ -136,7 +136,8 @@ namespace StandIns
 
         /// <summary>
         /// Checks an HS256 JWT: signature over the text as sent, with this server's secret; iss is the
-        /// client key; aud is this server's token URL; exp has not passed. Segments are base64url with no '=' padding (RFC 7515).
+        /// client key; aud is this server's token URL; exp has not passed. Segments are base64url with
+        /// no '=' padding (RFC 7515).
         /// </summary>
         bool IsValid(string jwt)
         {
