@@ -39,10 +39,8 @@ namespace IFormDataSaver
 
                 da.Fill(DT);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String ErrorMessage = "iFormBuilder MySQL DB Error" +
-                    "<br><br>" + "SQL: " + SQL + "<br><br>" + "Error: " + ex.ToString() + "<br>";
                 throw;
             }
             finally
@@ -142,10 +140,8 @@ namespace IFormDataSaver
 
                 da.Fill(DT);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String ErrorMessage = "iFormBuilder MySQL DB Error" +
-                    "<br><br>" + "SQL: " + SQL + "<br><br>" + "Error: " + ex.ToString() + "<br>";
                 throw;
             }
             finally
@@ -311,9 +307,8 @@ namespace IFormDataSaver
 
                 da.Fill(DT);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String ExceptionResult = "InsertIntoIFormImporterFieldData error - " + ex.Message;
                 throw;
             }
             finally

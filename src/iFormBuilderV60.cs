@@ -77,7 +77,6 @@ namespace IFormDataSaver
             int iPos = 0;
             DatabaseAccess db = new DatabaseAccess();
             StringBuilder sbSqlGetformDefs = new StringBuilder();
-            DataTable dtSqlGetformDefs = new DataTable();
             List<string> dictList;
 
             string iClientID = "";
@@ -90,8 +89,7 @@ namespace IFormDataSaver
             string iID = "";
             string iserver_modified_date = "";
 
-            DateTime startNow = DateTime.Now;
-            string nowString = startNow.ToString("_yyyyMMdd");
+            string nowString = DateTime.Now.ToString("_yyyyMMdd");
 
             if (WriteToLogFile == "yes")
             {
@@ -287,15 +285,13 @@ namespace IFormDataSaver
             string matchedToRNVisitID = "";
             DatabaseAccess db = new DatabaseAccess();
             StringBuilder sbSqlGetformDefs = new StringBuilder();
-            DataTable dtSqlGetformDefs = new DataTable();
 
             //We need to check the current database configuration (dev or prod) and read from and write to the correct database
             WriteToLogFile = ConfigurationManager.AppSettings["WriteToLogFile"].ToString();
             LogFilePath = ConfigurationManager.AppSettings["LogFilePath"].ToString();
 
             List<string> dictList;
-            DateTime startNow = DateTime.Now;
-            string nowString = startNow.ToString("_yyyyMMdd");
+            string nowString = DateTime.Now.ToString("_yyyyMMdd");
 
             if (WriteToLogFile == "yes")
             {
@@ -461,7 +457,6 @@ namespace IFormDataSaver
             string matchedToRNVisitID = "";
             DatabaseAccess db = new DatabaseAccess();
             StringBuilder sbSqlGetformDefs = new StringBuilder();
-            DataTable dtSqlGetformDefs = new DataTable();
             
             List<string> dictList;
 
@@ -470,8 +465,7 @@ namespace IFormDataSaver
             LogFilePath = ConfigurationManager.AppSettings["LogFilePath"].ToString();
 
 
-            DateTime startNow = DateTime.Now;
-            string nowString = startNow.ToString("_yyyyMMdd");
+            string nowString = DateTime.Now.ToString("_yyyyMMdd");
 
             if (WriteToLogFile == "yes")
             {
@@ -621,11 +615,10 @@ namespace IFormDataSaver
 
                                 if (val.Contains(".jpg") && val.Contains("http"))
                                 {
-                                    string usableFilename = string.Empty;
                                     string signatureImageDir = ConfigurationManager.AppSettings["SignatureImagePath"].ToString();
                                     WebClient client = new WebClient();
                                     int lastPos = val.LastIndexOf("/") + 1;
-                                    usableFilename = Path.GetFileName(val.Substring(lastPos));
+                                    string usableFilename = Path.GetFileName(val.Substring(lastPos));
                                     usableFilename = RandomString(8) + "_" + usableFilename;
                                     if (!File.Exists(signatureImageDir + usableFilename))
                                     {
@@ -674,11 +667,10 @@ namespace IFormDataSaver
         public void GetGalmevikAccessToken()
            {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(aud_galmevik_v60));
-            string requestParams = "";
 
             string jwtToken = CreateGalmevikJWT();
 
-            requestParams = "grant_type=urn%3Aietf%3Aparams%3Aoauth%3Agrant-type%3Ajwt-bearer&assertion=" + jwtToken;
+            string requestParams = "grant_type=urn%3Aietf%3Aparams%3Aoauth%3Agrant-type%3Ajwt-bearer&assertion=" + jwtToken;
 
             byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(requestParams);
 
@@ -693,12 +685,11 @@ namespace IFormDataSaver
             using (Stream dataStream = request.GetRequestStream())
             {
                 dataStream.Write(byteArray, 0, byteArray.Length);
-                string rawresp = "";
                 try
                 {
                     using (WebResponse WEBresponse = request.GetResponse())
                     {
-                        rawresp = new StreamReader(WEBresponse.GetResponseStream()).ReadToEnd();
+                        string rawresp = new StreamReader(WEBresponse.GetResponseStream()).ReadToEnd();
 
                         Dictionary<string, string> token = JSONtoData(rawresp);
                         if (token != null)
@@ -768,24 +759,19 @@ namespace IFormDataSaver
         private Dictionary<string, string> JSONtoData(string dataJSON)
         {
             JavaScriptSerializer oJS = new JavaScriptSerializer();
-            Dictionary<string, string> oRootObject = new Dictionary<string, string>();
-
-            oRootObject = oJS.Deserialize<Dictionary<string, string>>(dataJSON);
-            return oRootObject;
+            return oJS.Deserialize<Dictionary<string, string>>(dataJSON);
         }
 
         private string getAPI(string URL, string post_values, string postMethod = "POST", bool retry = true)
         {
             GetGalmevikAccessToken();
 
-            var accessToken = AccessToken;
-
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL);
 
             string responseData = "";
             request.Method = postMethod;
             request.ContentType = "application/json";
-            request.Headers.Add("Authorization", "Bearer " + accessToken + "");
+            request.Headers.Add("Authorization", "Bearer " + AccessToken);
 
             try
             {
@@ -808,14 +794,12 @@ namespace IFormDataSaver
         {
             GetDradaNoAccessToken();
 
-            var accessToken = AccessToken;
-
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(URL);
             
             string responseData = "";
             request.Method = postMethod;
             request.ContentType = "application/json";
-            request.Headers.Add("Authorization", "Bearer " + accessToken + "");
+            request.Headers.Add("Authorization", "Bearer " + AccessToken);
 
             try
             {
@@ -836,16 +820,13 @@ namespace IFormDataSaver
 
         public void GetDradaNoAccessToken()
         {
-            Uri uriAud = new Uri(aud_dradano_v60);
-
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uriAud);
-            string requestParams = "";
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(aud_dradano_v60));
 
             string jwtToken = CreateDradaNoJWT();
 
-            requestParams = "grant_type=urn%3Aietf%3Aparams%3Aoauth%3Agrant-type%3Ajwt-bearer&assertion=" + jwtToken + "";
+            string requestParams = "grant_type=urn%3Aietf%3Aparams%3Aoauth%3Agrant-type%3Ajwt-bearer&assertion=" + jwtToken + "";
 
             byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(requestParams);
 
@@ -860,12 +841,11 @@ namespace IFormDataSaver
             using (Stream dataStream = request.GetRequestStream())
             {
                 dataStream.Write(byteArray, 0, byteArray.Length);
-                string rawresp = "";
                 try
                 {
                     using (WebResponse WEBresponse = request.GetResponse())
                     {
-                        rawresp = new StreamReader(WEBresponse.GetResponseStream()).ReadToEnd();
+                        string rawresp = new StreamReader(WEBresponse.GetResponseStream()).ReadToEnd();
 
                         Dictionary<string, string> token = JSONtoData(rawresp);
                         if (token != null)
