@@ -28,7 +28,7 @@ namespace IFormDataSaver
         private string BaseURL_Galmevik = ConfigurationManager.AppSettings["BaseURL_Galmevik"];
         private string BaseURL_DradaNo = ConfigurationManager.AppSettings["BaseURL_DradaNo"];
 
-        private char q = (char)34;
+        private char q = '"';
 
         private string FullURL_Galmevik_V60 = "";
         private string FullURL_DradaNo_V60 = "";
@@ -747,7 +747,7 @@ namespace IFormDataSaver
 
             for (int i = 0; i <= returnString.Length - 1; i++)
             {
-                if (returnString[i].ToString() == (System.Char.ConvertFromUtf32(61)))
+                if (returnString[i] == '=')
                 {
                     returnString = Strings.Left(returnString, returnString.Length - 1);
                     i = i - 1;
@@ -775,7 +775,7 @@ namespace IFormDataSaver
 
             try
             {
-                using (StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                using (StreamReader readresponse = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     responseData = readresponse.ReadToEnd();
                 }
@@ -803,7 +803,7 @@ namespace IFormDataSaver
 
             try
             {
-                using (StreamReader readresponse = new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream()))
+                using (StreamReader readresponse = new StreamReader(request.GetResponse().GetResponseStream()))
                 {
                     responseData = readresponse.ReadToEnd();
                 }
