@@ -28,7 +28,7 @@ namespace IFormDataSaver
         private string BaseURL_Galmevik = ConfigurationManager.AppSettings["BaseURL_Galmevik"];
         private string BaseURL_DradaNo = ConfigurationManager.AppSettings["BaseURL_DradaNo"];
 
-        private char q = '"';
+        private char quote = '"';
 
         private string FullURL_Galmevik_V60 = "";
         private string FullURL_DradaNo_V60 = "";
@@ -77,7 +77,7 @@ namespace IFormDataSaver
             int iPos = 0;
             DatabaseAccess db = new DatabaseAccess();
             StringBuilder sbSqlGetformDefs = new StringBuilder();
-            List<string> dictList;
+            List<string> formNames;
 
             string iClientID = "";
             string iRNVisitID = "";
@@ -117,7 +117,7 @@ namespace IFormDataSaver
                 sbSqlGetformDefs.Append("FROM Forms_definitions fd  ");
                 sbSqlGetformDefs.Append("GROUP BY MySQL_ZCPage_Name  ");
                 sbSqlGetformDefs.Append("ORDER BY TableName ");
-                dictList = db.Clinical_QueryDB(sbSqlGetformDefs.ToString()).AsEnumerable().Select(r => r.Field<string>(0)).ToList();
+                formNames = db.Clinical_QueryDB(sbSqlGetformDefs.ToString()).AsEnumerable().Select(r => r.Field<string>(0)).ToList();
 
                 List<string> forms2skip = new List<string> {
                         "aide_evaluation_form",
@@ -160,7 +160,7 @@ namespace IFormDataSaver
 
                     iCounter = iCounter + 1;
 
-                    if ((dictList.Contains(j.Name)) || (forms2skip.Contains(j.Name)) || (j.Name == "health_risk_assessment_form") || (j.Name == "medication_profile"))
+                    if ((formNames.Contains(j.Name)) || (forms2skip.Contains(j.Name)) || (j.Name == "health_risk_assessment_form") || (j.Name == "medication_profile"))
                     {
                         if (WriteToLogFile == "yes")
                         {
@@ -290,7 +290,7 @@ namespace IFormDataSaver
             WriteToLogFile = ConfigurationManager.AppSettings["WriteToLogFile"].ToString();
             LogFilePath = ConfigurationManager.AppSettings["LogFilePath"].ToString();
 
-            List<string> dictList;
+            List<string> formNames;
             string nowString = DateTime.Now.ToString("_yyyyMMdd");
 
             if (WriteToLogFile == "yes")
@@ -310,8 +310,8 @@ namespace IFormDataSaver
                     return strResult;
                 }
 
-                string sqlTestDelete = "DELETE FROM IFormImporterFieldData WHERE MySQLRNVisitID = " + visitId;
-                db.Clinical_IFormImporterFieldData_SingleValue(sqlTestDelete);
+                string sqlDelete = "DELETE FROM IFormImporterFieldData WHERE MySQLRNVisitID = " + visitId;
+                db.Clinical_IFormImporterFieldData_SingleValue(sqlDelete);
 
                 string sqlGetMatchedRNVisitID = "Select MatchedToRNVisitID from webservicedata WITH (NOLOCK) where MySQL_RNVisitID = " + visitId;
                 matchedToRNVisitID = db.Clinical_QueryDB_SingleValue(sqlGetMatchedRNVisitID);
@@ -365,7 +365,7 @@ namespace IFormDataSaver
                 sbSqlGetformDefs.Append("FROM Forms_definitions fd  ");
                 sbSqlGetformDefs.Append("GROUP BY MySQL_ZCPage_Name  ");
                 sbSqlGetformDefs.Append("ORDER BY TableName ");
-                dictList = db.Clinical_QueryDB(sbSqlGetformDefs.ToString()).AsEnumerable().Select(r => r.Field<string>(0)).ToList();
+                formNames = db.Clinical_QueryDB(sbSqlGetformDefs.ToString()).AsEnumerable().Select(r => r.Field<string>(0)).ToList();
                 
                 List<string> forms2skip = new List<string> {
                         "aide_evaluation_form",
@@ -408,7 +408,7 @@ namespace IFormDataSaver
 
                     iCounter = iCounter + 1;
 
-                    if ((dictList.Contains(j.Name)) || (forms2skip.Contains(j.Name)) | (j.Name == "health_risk_assessment_form") | (j.Name == "medication_profile"))
+                    if ((formNames.Contains(j.Name)) || (forms2skip.Contains(j.Name)) | (j.Name == "health_risk_assessment_form") | (j.Name == "medication_profile"))
                     {
                         WriteItemValues(w_id, matchedToRNVisitID, j);
                     }
@@ -458,7 +458,7 @@ namespace IFormDataSaver
             DatabaseAccess db = new DatabaseAccess();
             StringBuilder sbSqlGetformDefs = new StringBuilder();
             
-            List<string> dictList;
+            List<string> formNames;
 
             //We need to check the current database configuration (dev or prod) and read from and write to the correct database
             WriteToLogFile = ConfigurationManager.AppSettings["WriteToLogFile"].ToString();
@@ -484,8 +484,8 @@ namespace IFormDataSaver
                     return strResult;
                 }
 
-                string sqlTestDelete = "DELETE FROM IFormImporterFieldData WHERE MySQLRNVisitID = " + visitId;
-                db.Clinical_IFormImporterFieldData_SingleValue(sqlTestDelete);
+                string sqlDelete = "DELETE FROM IFormImporterFieldData WHERE MySQLRNVisitID = " + visitId;
+                db.Clinical_IFormImporterFieldData_SingleValue(sqlDelete);
 
                 string sqlGetMatchedRNVisitID = "Select MatchedToRNVisitID from webservicedata WITH (NOLOCK) where MySQL_RNVisitID = " + visitId;
                 matchedToRNVisitID = db.Clinical_QueryDB_SingleValue(sqlGetMatchedRNVisitID);
@@ -534,7 +534,7 @@ namespace IFormDataSaver
                 string pageName = "";
 
 
-                dictList = db.SP_ScheduleofVisits_Forms_GetFormsToEmail(MySQL_RNVisitID).AsEnumerable().Select(r => r.Field<string>(2)).ToList();
+                formNames = db.SP_ScheduleofVisits_Forms_GetFormsToEmail(MySQL_RNVisitID).AsEnumerable().Select(r => r.Field<string>(2)).ToList();
 
                 foreach (JToken item in jsonParsed)
                 {
@@ -544,7 +544,7 @@ namespace IFormDataSaver
 
 
                     //If `JProperty j` exists in GetForms then 
-                    if ( (dictList.Contains(j.Name)) )
+                    if ( (formNames.Contains(j.Name)) )
  
                     { 
                         WriteItemValues(w_id, matchedToRNVisitID, j);
@@ -718,17 +718,17 @@ namespace IFormDataSaver
         {
 
             string returnString;
-            byte[] bytesToEncrypt;
+            byte[] signatureBytes;
 
-            string headerClaims = Strings.Replace("{'alg':'HS256','typ':'JWT'}", "'", q.ToString());
-            string claims = Strings.Replace("{'iss':'" + iss_galmevik + "', 'aud':'" + aud_galmevik_v60 + "', 'exp':" + exp(600).ToString() + ", 'iat':" + iat().ToString() + "}", "'", q.ToString()); 
+            string headerClaims = Strings.Replace("{'alg':'HS256','typ':'JWT'}", "'", quote.ToString());
+            string claims = Strings.Replace("{'iss':'" + iss_galmevik + "', 'aud':'" + aud_galmevik_v60 + "', 'exp':" + exp(600).ToString() + ", 'iat':" + iat().ToString() + "}", "'", quote.ToString()); 
 
             returnString = ToBase64URL(headerClaims) + "." + ToBase64URL(claims);
 
             HMACSHA256 HS256 = new HMACSHA256(System.Text.Encoding.UTF8.GetBytes(API_ClientSecret_Galmevik));
-            bytesToEncrypt = HS256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(returnString));
+            signatureBytes = HS256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(returnString));
 
-            string signature = ToBase64URL(bytesToEncrypt);
+            string signature = ToBase64URL(signatureBytes);
 
             return returnString + "." + signature;
         }
@@ -875,17 +875,17 @@ namespace IFormDataSaver
         {
 
             string returnString;
-            byte[] bytesToEncrypt;
+            byte[] signatureBytes;
 
-            string headerClaims = Strings.Replace("{'alg':'HS256','typ':'JWT'}", "'", q.ToString());
-            string claims = Strings.Replace("{'iss':'" + iss_dradano + "', 'aud':'" + aud_dradano_v60 + "', 'exp':" + exp(600).ToString() + ", 'iat':" + iat().ToString() + "}", "'", q.ToString());
+            string headerClaims = Strings.Replace("{'alg':'HS256','typ':'JWT'}", "'", quote.ToString());
+            string claims = Strings.Replace("{'iss':'" + iss_dradano + "', 'aud':'" + aud_dradano_v60 + "', 'exp':" + exp(600).ToString() + ", 'iat':" + iat().ToString() + "}", "'", quote.ToString());
 
             returnString = ToBase64URL(headerClaims) + "." + ToBase64URL(claims);
             
             HMACSHA256 HS256 = new HMACSHA256(System.Text.Encoding.UTF8.GetBytes(API_ClientSecret_DradaNo));
-            bytesToEncrypt = HS256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(returnString));
+            signatureBytes = HS256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(returnString));
 
-            string signature = ToBase64URL(bytesToEncrypt);
+            string signature = ToBase64URL(signatureBytes);
 
             return returnString + "." + signature;
         }
@@ -902,7 +902,7 @@ namespace IFormDataSaver
             string name_of_medication = "";
             string profileId = "";
 
-            string[] resultJson  = JsonConvert.DeserializeObject<List<object>>(JsonSerialized).Select(objxx => JsonConvert.SerializeObject(objxx)).ToArray();
+            string[] resultJson  = JsonConvert.DeserializeObject<List<object>>(JsonSerialized).Select(profileObject => JsonConvert.SerializeObject(profileObject)).ToArray();
 
             try
             {
@@ -968,16 +968,16 @@ namespace IFormDataSaver
             }
 
             DatabaseAccess db = new DatabaseAccess();
-            string itemString = "";
+            string tableName = "";
 
             List<object> JsonObjects = JsonConvert.DeserializeObject<List<object>>(JsonSerialized);
             if (MySQLSubTableName == "")
             {
-                itemString = MySQLSubTableName;
+                tableName = MySQLSubTableName;
             }
             else
             {
-                itemString = MySQLTableName;
+                tableName = MySQLTableName;
             }
             
             foreach (var jsonObject in JsonObjects)
@@ -988,15 +988,15 @@ namespace IFormDataSaver
                     {
                         string jsonRecord = JsonConvert.SerializeObject(ii.Values());
 
-                        DoInsertsForMedicationProfile(MySQLRNVisitID, MatchedToRNVisitID, itemString, jsonRecord);
+                        DoInsertsForMedicationProfile(MySQLRNVisitID, MatchedToRNVisitID, tableName, jsonRecord);
                     }
                     else
                     {
                         if (WriteToLogFile == "yes")
                         {
-                            m_objWriter.WriteLine(MySQLRNVisitID.ToString() + " - " + itemString.ToString() + " - " + MySQLSubTableName.ToString() + " - " + ii.Name.ToString() + " - " + ii.Value.ToString());
+                            m_objWriter.WriteLine(MySQLRNVisitID.ToString() + " - " + tableName.ToString() + " - " + MySQLSubTableName.ToString() + " - " + ii.Name.ToString() + " - " + ii.Value.ToString());
                         }
-                        db.InsertIntoIFormImporterFieldData(MySQLRNVisitID, MatchedToRNVisitID, itemString.ToString(), MySQLSubTableName, "" , ii.Name.ToString(), ii.Value.ToString());
+                        db.InsertIntoIFormImporterFieldData(MySQLRNVisitID, MatchedToRNVisitID, tableName.ToString(), MySQLSubTableName, "" , ii.Name.ToString(), ii.Value.ToString());
                     }
                 }
             }
