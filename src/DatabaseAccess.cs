@@ -61,7 +61,7 @@ namespace IFormDataSaver
             String StrValue = "";
 
             String strConnString = "";
-            // Throws if the DatabaseAccess setting is missing. An unlisted value leaves the
+            // Throws if the DatabaseEnvironment setting is missing. An unlisted value leaves the
             // connection string empty, which makes Open fail inside the try.
             String strEnv = ConfigurationManager.AppSettings["DatabaseEnvironment"].ToString();
 

@@ -4,7 +4,7 @@ using System.Configuration;
 namespace IFormDataSaver
 {
     /// <summary>
-    /// The start: IFormDataSaver.exe GetRNVisit|GetRNVisit_SaveInSqlServer|GetRNVisit_SaveForNurseEmail MySQL_RNVisitID
+    /// Runs one command: IFormDataSaver.exe GetRNVisit|GetRNVisit_SaveInSqlServer|GetRNVisit_SaveForNurseEmail MySQL_RNVisitID
     /// </summary>
     class Program
     {

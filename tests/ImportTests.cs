@@ -7,7 +7,7 @@ using Xunit;
 namespace IFormDataSaver.Tests
 {
     /// <summary>
-    /// The three commands of the start, through iFormBuilderV60, against the running stand-ins. Each
+    /// The three commands of Program, through iFormBuilderV60, against the running stand-ins. Each
     /// test writes its own record into the forms API stand-in's data folder and its rows into the
     /// clinical databases.
     /// </summary>
