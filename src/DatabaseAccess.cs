@@ -39,10 +39,6 @@ namespace IFormDataSaver
 
                 da.Fill(DT);
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 // Close runs even when Open failed, so the connection is never left open.
@@ -62,7 +58,7 @@ namespace IFormDataSaver
 
             String strConnString = "";
             // Throws if the DatabaseEnvironment setting is missing. An unlisted value leaves the
-            // connection string empty, which makes Open fail inside the try.
+            // connection string empty, which makes Open fail and the error reach the caller.
             String strEnv = ConfigurationManager.AppSettings["DatabaseEnvironment"].ToString();
 
             switch (strEnv)
@@ -85,17 +81,10 @@ namespace IFormDataSaver
                 cmd.CommandTimeout = 300;
                 cmd.CommandType = CommandType.Text;
 
-                try
-                {
-                    conn.Open();
+                conn.Open();
 
-                    // When the query returns no rows, ExecuteScalar gives null, which becomes "".
-                    StrValue = Convert.ToString(cmd.ExecuteScalar());
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                // When the query returns no rows, ExecuteScalar gives null, which becomes "".
+                StrValue = Convert.ToString(cmd.ExecuteScalar());
             }
 
             return StrValue;
@@ -139,10 +128,6 @@ namespace IFormDataSaver
                 sqlConn.Open();
 
                 da.Fill(DT);
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -306,10 +291,6 @@ namespace IFormDataSaver
                 sqlConn.Open();
 
                 da.Fill(DT);
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {

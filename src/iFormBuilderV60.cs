@@ -826,7 +826,7 @@ namespace IFormDataSaver
 
             string jwtToken = CreateDradaNoJWT();
 
-            string requestParams = "grant_type=urn%3Aietf%3Aparams%3Aoauth%3Agrant-type%3Ajwt-bearer&assertion=" + jwtToken + "";
+            string requestParams = "grant_type=urn%3Aietf%3Aparams%3Aoauth%3Agrant-type%3Ajwt-bearer&assertion=" + jwtToken;
 
             byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(requestParams);
 
